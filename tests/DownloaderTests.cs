@@ -37,8 +37,8 @@ public class DownloaderTests {
     int from = 0;
     if (ranges && range != null) {
       from = int.Parse(range.Substring("bytes=".Length).TrimEnd('-'));
-      c.Response.StatusCode = from >= Data.Length ? 416 : 206;
-      if (from >= Data.Length) return;
+      if (from >= Data.Length) { c.Response.StatusCode = 416; return; }
+      c.Response.StatusCode = 206;
       c.Response.AddHeader("Content-Range", "bytes " + from + "-" + (Data.Length - 1) + "/" + Data.Length);
     }
     c.Response.ContentLength64 = Data.Length - from;
