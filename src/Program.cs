@@ -25,6 +25,7 @@ internal static class Program {
 
   static int    g_code = EXIT_OK;
   static string g_fail = "";
+  static bool   g_finished = false;
 
   static Form        g_form = null;
   static ProgressBar g_bar = null;
@@ -85,6 +86,10 @@ internal static class Program {
     BuildUi();
     g_form.Shown += delegate { worker.Start(); };
     Application.Run(g_form);
+    if (!g_finished) {
+      g_code = EXIT_OTHER;
+      Console.WriteLine("DOWNLOAD_RESULT FAIL code=" + g_code + " 下载窗口已关闭，下载未完成");
+    }
     return g_code;
   }
 
@@ -139,6 +144,7 @@ internal static class Program {
       Console.WriteLine("DOWNLOAD_RESULT OK");
     else
       Console.WriteLine("DOWNLOAD_RESULT FAIL code=" + g_code + " " + g_fail);
+    g_finished = true;
 
     FinishUi();
   }

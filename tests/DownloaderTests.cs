@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -163,6 +164,30 @@ public class DownloaderTests {
     Assert.Equal(0, r.Code);
     Assert.Contains("DOWNLOAD_RESULT OK", r.Out);
     Assert.Equal(Data, File.ReadAllBytes(Out));
+
+    using var slow = new Server(c => { c.Response.ContentLength64 = Data.Length; c.Response.OutputStream.Write(Data, 0, 1000); Thread.Sleep(20000); });
+    var closer = Task.Run(() => { if (SpinWait.SpinUntil(() => slow.Ranges.Count > 0, 30000)) CloseWindow(); });
+    r = Run(60, slow.Url, Out + ".2", Data.Length.ToString());
+    closer.Wait();
+    Assert.Equal(5, r.Code);
+    Assert.Contains("DOWNLOAD_RESULT FAIL code=5", r.Out);
+  }
+
+  [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(string name);
+  [DllImport("libX11.so.6")] static extern long XInternAtom(IntPtr display, string name, bool onlyIfExists);
+  [DllImport("libX11.so.6")] static extern int XSendEvent(IntPtr display, long window, bool propagate, long mask, long[] ev);
+  [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
+
+  // Sends the form the WM_DELETE_WINDOW request that its title bar's close button makes.
+  static void CloseWindow() {
+    var psi = new ProcessStartInfo("xdotool", "search --maxdepth 1 --name BoLa") { RedirectStandardOutput = true };
+    using var search = Process.Start(psi);
+    long window = long.Parse(search.StandardOutput.ReadLine());
+    IntPtr d = XOpenDisplay(null);
+    var ev = new long[24]; // XClientMessageEvent: type, serial, send_event, display, window, message_type, format, data
+    new long[] { 33, 0, 1, (long)d, window, XInternAtom(d, "WM_PROTOCOLS", false), 32, XInternAtom(d, "WM_DELETE_WINDOW", false) }.CopyTo(ev, 0);
+    XSendEvent(d, window, false, 0, ev);
+    XCloseDisplay(d);
   }
 
   [Fact]
