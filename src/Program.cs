@@ -162,6 +162,7 @@ internal static class Program {
         HttpWebResponse resp = we.Response as HttpWebResponse;
         if (resp != null) {
           int code = (int)resp.StatusCode;
+          resp.Close();
           if (code == 416) {
             Console.WriteLine("DOWNLOAD_RANGE_DONE");
             g_code = EXIT_OK;
