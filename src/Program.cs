@@ -438,18 +438,12 @@ internal static class Program {
 
   static string Fmt(long b) {
     double v = b;
-    if (v >= 1024.0 * 1024 * 1024) {
-      double g = v / (1024.0 * 1024 * 1024);
-      return g.ToString("0.00", CultureInfo.InvariantCulture) + " GB";
-    }
-    if (v >= 1024.0 * 1024) {
-      double m = v / (1024.0 * 1024);
-      return m.ToString("0.0", CultureInfo.InvariantCulture) + " MB";
-    }
-    if (v >= 1024.0) {
-      double k = v / 1024.0;
-      return k.ToString("0.0", CultureInfo.InvariantCulture) + " KB";
-    }
+    if (v >= 1024.0 * 1024 * 1024)
+      return (v / (1024.0 * 1024 * 1024)).ToString("0.00", CultureInfo.InvariantCulture) + " GB";
+    if (v >= 1024.0 * 1024)
+      return (v / (1024.0 * 1024)).ToString("0.0", CultureInfo.InvariantCulture) + " MB";
+    if (v >= 1024.0)
+      return (v / 1024.0).ToString("0.0", CultureInfo.InvariantCulture) + " KB";
     return b.ToString(CultureInfo.InvariantCulture) + " B";
   }
 
