@@ -225,12 +225,9 @@ internal static class Program {
       try {
         len = resp.ContentLength;
       } catch {
-        len = -1;
       }
-      if (len > 0) {
-        if (partial)
-          len = len + start;
-      }
+      if (len > 0 && partial)
+        len += start;
       g_total = len;
       if (g_total > 0)
         Console.WriteLine("DOWNLOAD_TOTAL " + g_total);
