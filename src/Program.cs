@@ -282,9 +282,9 @@ internal static class Program {
     if (g_total <= 0)
       return;
     int pct = (int)(100.0 * g_done / g_total);
-    int tick = pct / 5;
-    if (tick != g_pctBucket) {
-      g_pctBucket = tick;
+    int bucket = pct / 5;
+    if (bucket != g_pctBucket) {
+      g_pctBucket = bucket;
       Console.WriteLine("DOWNLOAD_PROGRESS " + pct + "% " + g_done + "/" + g_total + " " + Fmt((long)g_speed) + "/s");
     }
   }
